@@ -13,12 +13,10 @@ using Amazon.S3.Transfer;
 using Microsoft.Win32;
 using System.Diagnostics;
 using Dropbox.Api;
-using Dropbox.Api.Sharing;
 using Dropbox.Api.Files;
 using CredentialManagement;
 using System.Linq;
 using SharedLib.models;
-using SharedLib.exceptions;
 
 namespace SharedLib
 {
