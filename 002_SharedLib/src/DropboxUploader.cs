@@ -64,6 +64,7 @@ namespace SharedLib
         }
         private void OnDownloadMessage(object sender, DownloadMessage e)
         {
+            DownloadFile(new FileMetadata(e.fileName, "/" + e.centerId + "/" + e.weekFolder + "/" + e.fileName), getRealPath(config["path"]));
         }
         private string getUploadPath()
         {

@@ -85,6 +85,8 @@ namespace SharedLib
 
         private void OnDownloadMessage(object sender, SharedLib.models.DownloadMessage e)
         {
+            string bucket = config["test-mode"] == "true" ? config["bucket-test"] : config["bucket"];
+            downloadS3File(new S3Object { Key = e.centerId + "/" + e.weekFolder + "/" + e.fileName }, bucket, getRealPath(config["path"]));
         }
 
         private string getUploadPath()
@@ -644,13 +646,14 @@ namespace SharedLib
             TransferUtility utility = new TransferUtility(client);
             TransferUtilityUploadRequest request = new TransferUtilityUploadRequest();
 
+            request.BucketName = bucketName;
             if (subDirectoryInBucket == "" || subDirectoryInBucket == null)
             {
-                request.BucketName = bucketName;
+                request.Key = fileNameInS3; //file name up in S3
             }
             else
             {
-                request.BucketName = bucketName + "/" + subDirectoryInBucket;
+                request.Key = subDirectoryInBucket + "/" + fileNameInS3;
             }
 
             bool didntRun = true;
@@ -663,7 +666,6 @@ namespace SharedLib
                     _log.WriteEntry(mensaje, EventLogEntryType.Information);
                 }
             }
-            request.Key = fileNameInS3; //file name up in S3
             request.FilePath = localFilePath; //local file name
             if (isStatus)
             {
@@ -793,10 +795,11 @@ namespace SharedLib
                 TransferUtilityUploadRequest request = (TransferUtilityUploadRequest)sender;
                 if (sendMessage)
                 {
-                    string[] folderPath = request.BucketName.Split('/');
+                    // Key is "<center>/<date>/<file name>".
+                    string[] folderPath = request.Key.Split('/');
                     if (Regex.Matches(request.Key.ToLower(), validMatchEnd, RegexOptions.IgnoreCase).Count > 0)
                     {
-                        wsClient.SendParse(config["center"], request.Key, folderPath[2], "s3");
+                        wsClient.SendParse(config["center"], folderPath[2], folderPath[1], "s3");
                     }
                 }
 
@@ -906,9 +909,10 @@ namespace SharedLib
                 string[] refVersionParts = refVersion.Split('.');
                 for (int i = 0; i < versionParts.Length; i++)
                 {
-                    if (Int32.Parse(refVersionParts[i]) > Int32.Parse(versionParts[i]))
+                    if (Int32.Parse(refVersionParts[i]) != Int32.Parse(versionParts[i]))
                     {
-                        shoudDownload = true;
+                        shoudDownload = Int32.Parse(refVersionParts[i]) > Int32.Parse(versionParts[i]);
+                        break;
                     }
                 }
 

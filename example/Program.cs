@@ -1,0 +1,30 @@
+// Example of the library as the back end's service uses it: one sync cycle of an uploader ("s3",
+// the default, or "dropbox") with the settings in config.xml beside this exe, then it stays
+// connected, answering the server's download requests, until standard input ends.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using SharedLib;
+
+namespace SyncExample
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            IUploader uploader = args.Length > 0 && args[0] == "dropbox" ? (IUploader)new DropboxUploader(null) : new S3Uploader(null);
+            // The websocket registers in the background; parse messages are only sent once it has.
+            Thread.Sleep(2000);
+
+            uploader.initStatus();
+            uploader.DownloadFilesFromDirectory(null);
+            uploader.SendDirectoryFiles(null);
+
+            Console.WriteLine("Status: " + uploader.status);
+            Console.WriteLine(File.ReadAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\status.xml"));
+            Console.WriteLine("Waiting for download requests until standard input ends.");
+            Console.In.ReadToEnd();
+        }
+    }
+}
