@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -5,8 +6,13 @@ using static Backend.Tests.Standins;
 
 namespace Backend.Tests
 {
-    public class EvbeRexTests
+    public class EvbeRexTests : IDisposable
     {
+        public void Dispose()
+        {
+            ClearUpdateBucket();
+        }
+
         private static string Run(string folder)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "EvbeRex.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };

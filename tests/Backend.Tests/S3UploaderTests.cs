@@ -7,8 +7,13 @@ using static Backend.Tests.Standins;
 
 namespace Backend.Tests
 {
-    public class S3UploaderTests
+    public class S3UploaderTests : IDisposable
     {
+        public void Dispose()
+        {
+            ClearUpdateBucket();
+        }
+
         private static S3Uploader NewCycle(string center, out string folder)
         {
             folder = Configure(center);
@@ -99,12 +104,10 @@ namespace Backend.Tests
             {
                 uploader.tickIncrement();
             }
+            // Read first: after the upload returns, the uploader's progress handler may still hold the file.
+            string status = File.ReadAllText(Path.Combine(ExeFolder, "status.xml"));
             uploader.uploadStatus();
-            // The SDK may still hold the file for a moment after the upload returns.
-            using (StreamReader status = new StreamReader(new FileStream(Path.Combine(ExeFolder, "status.xml"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            {
-                Assert.Equal(status.ReadToEnd(), Get(Bucket, key));
-            }
+            Assert.Equal(status, Get(Bucket, key));
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace Backend.Tests
 {
     /// <summary>
     /// What the tests share: the config.xml beside the test exe, the stand-ins that stubs/start.sh
-    /// runs (S3 on AWS_ENDPOINT_URL_S3, the websocket server logging to stubs/ws.log) and the
+    /// runs (S3 on AWS_ENDPOINT_URL_S3, the websocket server logging to ws-standin.log in the temp folder) and the
     /// Dropbox stand-in's folder.
     /// </summary>
     static class Standins
@@ -63,6 +63,17 @@ namespace Backend.Tests
             S3.PutObject(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = content });
         }
 
+        /// <summary>
+        /// Empties the update bucket, so that each updater test finds only the releases it puts there.
+        /// </summary>
+        public static void ClearUpdateBucket()
+        {
+            foreach (S3Object release in S3.ListObjects(UpdateBucket).S3Objects)
+            {
+                S3.DeleteObject(UpdateBucket, release.Key);
+            }
+        }
+
         public static string Get(string bucket, string key)
         {
             using (GetObjectResponse response = S3.GetObject(bucket, key))
@@ -79,12 +90,7 @@ namespace Backend.Tests
 
         public static string WsLog()
         {
-            string folder = ExeFolder;
-            while (!File.Exists(Path.Combine(folder, "Backend.sln")))
-            {
-                folder = Path.GetDirectoryName(folder);
-            }
-            return File.ReadAllText(Path.Combine(folder, "stubs", "ws.log"));
+            return File.ReadAllText(Path.Combine(Path.GetTempPath(), "ws-standin.log"));
         }
 
         public static void WaitFor(Func<bool> condition, string what)
