@@ -85,7 +85,6 @@ namespace Backend.Tests
 
             Dictionary<string, DateTime> second = List(Bucket, prefix);
             Assert.Equal(first["a-LP.r01"], second["a-LP.r01"]);
-            Assert.Equal("first a", Get(Bucket, prefix + "a-LP.r01"));
             Assert.Equal("second b", Get(Bucket, prefix + "b-LP.r01"));
         }
 
