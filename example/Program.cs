@@ -1,6 +1,6 @@
-// Example of the library as the back end's service uses it: one sync cycle of an uploader ("s3",
-// the default, or "dropbox") with the settings in config.xml beside this exe, then it stays
-// connected, answering the server's download requests, until standard input ends.
+// Example of the library as the back end's service uses it: sync cycles of an uploader ("s3", the
+// default, or "dropbox") with the settings in config.xml beside this exe, one at the start and one
+// for each line read from standard input; meanwhile it answers the server's download requests.
 using System;
 using System.IO;
 using System.Reflection;
@@ -17,14 +17,18 @@ namespace SyncExample
             // The websocket registers in the background; parse messages are only sent once it has.
             Thread.Sleep(2000);
 
-            uploader.initStatus();
-            uploader.DownloadFilesFromDirectory(null);
-            uploader.SendDirectoryFiles(null);
+            do
+            {
+                uploader.initStatus();
+                uploader.DownloadFilesFromDirectory(null);
+                uploader.SendDirectoryFiles(null);
+                uploader.tickIncrement();
 
-            Console.WriteLine("Status: " + uploader.status);
-            Console.WriteLine(File.ReadAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\status.xml"));
-            Console.WriteLine("Waiting for download requests until standard input ends.");
-            Console.In.ReadToEnd();
+                Console.WriteLine("Status: " + uploader.status);
+                Console.WriteLine(File.ReadAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\status.xml"));
+                Console.WriteLine("Enter: another cycle. End of input: stop.");
+            }
+            while (Console.ReadLine() != null);
         }
     }
 }

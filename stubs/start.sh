@@ -8,7 +8,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 for server in s3:4568 ws:8765; do
   name=${server%:*} port=${server#*:}
   log="${TMPDIR:-/tmp}/$name-standin.log"
-  listening "$port" || nohup node "$name-server.js" > "$log" 2>&1 &
+  listening "$port" || { nohup node "$name-server.js" > "$log" 2>&1 < /dev/null & }
   for i in $(seq 50); do listening "$port" && break; sleep 0.2; done
   listening "$port" || { echo "$name stand-in did not start:"; cat "$log"; exit 1; }
 done
