@@ -30,19 +30,22 @@ function decodeChunks(body) {
   }
 }
 
-const putObject = objectController.putObject;
-objectController.putObject = async ctx => {
-  const headers = ctx.req.headers;
-  if (/^STREAMING-/.test(headers['x-amz-content-sha256'] || '')) {
-    const chunks = [];
-    for await (const chunk of ctx.req) chunks.push(chunk);
-    ctx.req = new PassThrough().end(decodeChunks(Buffer.concat(chunks)));
-    const encoding = (headers['content-encoding'] || '').split(',').map(e => e.trim()).filter(e => e && e !== 'aws-chunked');
-    if (encoding.length) headers['content-encoding'] = encoding.join(',');
-    else delete headers['content-encoding'];
-  }
-  return putObject(ctx);
-};
+// Object bodies (PUT Object, and Upload Part for the SDK's multipart uploads of large files).
+for (const name of ['putObject', 'uploadPart']) {
+  const store = objectController[name];
+  objectController[name] = async ctx => {
+    const headers = ctx.req.headers;
+    if (/^STREAMING-/.test(headers['x-amz-content-sha256'] || '')) {
+      const chunks = [];
+      for await (const chunk of ctx.req) chunks.push(chunk);
+      ctx.req = new PassThrough().end(decodeChunks(Buffer.concat(chunks)));
+      const encoding = (headers['content-encoding'] || '').split(',').map(e => e.trim()).filter(e => e && e !== 'aws-chunked');
+      if (encoding.length) headers['content-encoding'] = encoding.join(',');
+      else delete headers['content-encoding'];
+    }
+    return store(ctx);
+  };
+}
 
 new S3rver({
   address: '127.0.0.1',
