@@ -24,11 +24,8 @@ namespace Dropbox.Api
 
     public class ApiException<TError> : Exception
     {
-        public TError ErrorResponse { get; private set; }
-
-        public ApiException(TError error, string message) : base(message)
+        public ApiException(string message) : base(message)
         {
-            ErrorResponse = error;
         }
     }
 }
@@ -94,12 +91,6 @@ namespace Dropbox.Api.Files
 
     public class DownloadError
     {
-        public string Path { get; private set; }
-
-        public DownloadError(string path)
-        {
-            Path = path;
-        }
     }
 
     public class DownloadResponse
@@ -133,7 +124,7 @@ namespace Dropbox.Api.Files
             string local = LocalPath(path);
             if (Directory.Exists(local) || File.Exists(local))
             {
-                throw new ApiException<string>("path/conflict/folder", "Folder already exists: " + path);
+                throw new ApiException<string>("path/conflict/folder: " + path);
             }
             Directory.CreateDirectory(local);
             return Task.FromResult(new FolderMetadata(Path.GetFileName(local), path.ToLowerInvariant()));
@@ -166,7 +157,7 @@ namespace Dropbox.Api.Files
             string local = LocalPath(path);
             if (!File.Exists(local))
             {
-                throw new ApiException<DownloadError>(new DownloadError(path), "path/not_found/: " + path);
+                throw new ApiException<DownloadError>("path/not_found: " + path);
             }
             return Task.FromResult(new DownloadResponse(File.ReadAllBytes(local)));
         }
@@ -176,7 +167,7 @@ namespace Dropbox.Api.Files
             string local = LocalPath(path);
             if (!Directory.Exists(local))
             {
-                throw new ApiException<string>("path/not_found", "Folder not found: " + path);
+                throw new ApiException<string>("path/not_found: " + path);
             }
             string folder = path.TrimEnd('/');
             List<Metadata> entries = Directory.EnumerateFileSystemEntries(local).OrderBy(e => e, StringComparer.Ordinal).Skip(offset).Take(PageSize + 1)
