@@ -49,13 +49,12 @@ namespace Backend.Tests
             return folder;
         }
 
-        public static string WriteFile(string folder, string name, string content, double ageHours = 0)
+        public static void WriteFile(string folder, string name, string content, double ageHours = 0)
         {
             string file = Path.Combine(folder, name);
             Directory.CreateDirectory(folder);
             File.WriteAllText(file, content);
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-ageHours));
-            return file;
         }
 
         public static void Put(string bucket, string key, string content)
