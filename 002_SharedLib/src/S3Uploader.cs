@@ -85,7 +85,7 @@ namespace SharedLib
 
         private void OnDownloadMessage(object sender, SharedLib.models.DownloadMessage e)
         {
-            string bucket = config["test-mode"] == "true" ? config["bucket-test"] : config["bucket"];
+            string bucket = isTestMode() ? config["bucket-test"] : config["bucket"];
             downloadS3File(new S3Object { Key = e.centerId + "/" + e.weekFolder + "/" + e.fileName }, bucket, getRealPath(config["path"]));
         }
 
@@ -909,9 +909,11 @@ namespace SharedLib
                 string[] refVersionParts = refVersion.Split('.');
                 for (int i = 0; i < versionParts.Length; i++)
                 {
-                    if (Int32.Parse(refVersionParts[i]) != Int32.Parse(versionParts[i]))
+                    int refPart = Int32.Parse(refVersionParts[i]);
+                    int currentPart = Int32.Parse(versionParts[i]);
+                    if (refPart != currentPart)
                     {
-                        shoudDownload = Int32.Parse(refVersionParts[i]) > Int32.Parse(versionParts[i]);
+                        shoudDownload = refPart > currentPart;
                         break;
                     }
                 }
