@@ -542,12 +542,13 @@ namespace SharedLib
                 GetObjectRequest request = new GetObjectRequest();
                 request.BucketName = bucketName;
                 request.Key = s3File.Key;
-                GetObjectResponse response = client.GetObject(request);
-
-                //Write to file
-                string downloadPath = Path.Combine(path, filename);
-                response.WriteObjectProgressEvent += new EventHandler<WriteObjectProgressArgs>(downloadProgress);
-                response.WriteResponseStreamToFile(downloadPath);
+                using (GetObjectResponse response = client.GetObject(request))
+                {
+                    //Write to file
+                    string downloadPath = Path.Combine(path, filename);
+                    response.WriteObjectProgressEvent += new EventHandler<WriteObjectProgressArgs>(downloadProgress);
+                    response.WriteResponseStreamToFile(downloadPath);
+                }
             }
             catch (UnauthorizedAccessException)
             {
@@ -570,13 +571,14 @@ namespace SharedLib
                 GetObjectRequest request = new GetObjectRequest();
                 request.BucketName = bucketName;
                 request.Key = s3File.Key;
-                GetObjectResponse response = client.GetObject(request);
+                using (GetObjectResponse response = client.GetObject(request))
+                {
+                    //Write to file
+                    string downloadPath = Path.Combine(path, filename);
 
-                //Write to file
-                string downloadPath = Path.Combine(path, filename);
-
-                response.WriteObjectProgressEvent += new EventHandler<WriteObjectProgressArgs>(downloadProgress);
-                response.WriteResponseStreamToFile(downloadPath);
+                    response.WriteObjectProgressEvent += new EventHandler<WriteObjectProgressArgs>(downloadProgress);
+                    response.WriteResponseStreamToFile(downloadPath);
+                }
                 addFileToDownloadList(s3File);
             }
             catch (UnauthorizedAccessException)

@@ -29,6 +29,10 @@ namespace Backend.Tests
             S3Uploader uploader = NewCycle(center, out string folder);
             Put(Bucket, center + "/current/a-LP.r01", "roster a");
             Put(Bucket, center + "/current/b-LP.b01", "board b");
+            for (int i = 0; i < 50; i++)
+            {
+                Put(Bucket, center + "/current/" + i.ToString("D2") + "-LP.r02", "roster " + i);
+            }
             WriteFile(folder, "b-LP.b01", "old board b", ageHours: 24);
 
             uploader.DownloadFilesFromDirectory(null);
