@@ -121,6 +121,7 @@ namespace EvbeRex
 
         static private void moveFiles(string exeFolder)
         {
+            Exception failed = null;
             DirectoryInfo d = new DirectoryInfo(exeFolder);
             FileInfo[] Files = d.GetFiles();
             foreach (FileInfo file in Files)
@@ -137,12 +138,22 @@ namespace EvbeRex
                         }
                         target.MoveTo(target.FullName + ".bak");
                     }
-                    catch (Exception)
+                    catch (InvalidOperationException)
                     {
-
+                        // No file of that name yet: the new one is only put in place.
+                    }
+                    catch (Exception ex)
+                    {
+                        // The file in place can't be kept as .bak: its .new stays for the next run.
+                        failed = ex;
+                        continue;
                     }
                     file.MoveTo(file.FullName.Replace(".new", ""));
                 }
+            }
+            if (failed != null)
+            {
+                throw failed;
             }
         }
     }
