@@ -85,11 +85,7 @@ namespace SharedLib
             }
             if (upTime.ContainsKey(localFile.Name))
             {
-                isNew = localFile.LastWriteTimeUtc > this.upTime[localFile.Name];
-            }
-            else
-            {
-                isNew = true;
+                isNew = isNew && localFile.LastWriteTimeUtc > this.upTime[localFile.Name];
             }
             return isNew;
         }
@@ -531,6 +527,7 @@ namespace SharedLib
                 {
                     _log.WriteEntry(message, EventLogEntryType.Error);
                 }
+                throw;
             }
             catch (Exception e)
             {
@@ -540,6 +537,7 @@ namespace SharedLib
                     _log.WriteEntry(message, EventLogEntryType.Error);
                 }
                 this.status = Enums.UploaderStatuses.Idle;
+                throw;
             }
         }
         private void DownloadFile(FileMetadata dropboxFile, string path)
@@ -564,9 +562,13 @@ namespace SharedLib
                     _log.WriteEntry(message, EventLogEntryType.Error);
                 }
             }
-            catch (UnauthorizedAccessException)
+            catch (UnauthorizedAccessException e)
             {
-
+                string message = statusWriter.addError(e);
+                if (_log != null)
+                {
+                    _log.WriteEntry(message, EventLogEntryType.Error);
+                }
             }
             catch (Exception e)
             {
@@ -731,10 +733,14 @@ namespace SharedLib
                     {
                         if (netLetters[i] == driveLetter)
                         {
-                            object netPath = Registry.CurrentUser.OpenSubKey("Network").OpenSubKey(netLetters[i]).GetValue("RemotePath", path);
-                            path = netPath.ToString() + splitedPath[1];
+                            using (RegistryKey letterKey = mapsInRegistry.OpenSubKey(netLetters[i]))
+                            {
+                                object netPath = letterKey.GetValue("RemotePath", path);
+                                path = netPath.ToString() + splitedPath[1];
+                            }
                         }
                     }
+                    mapsInRegistry.Close();
                 }
             }
             return path;
@@ -785,9 +791,10 @@ namespace SharedLib
                     IList<Metadata> files = Task.Run(() => client.Files.ListFolderAsync(path: dropboxFile.AsFolder.PathLower)).Result.Entries;
                     string[] Tvals = dropboxFile.AsFolder.Name.Split(new char[] { '.' });
                     isNewer = false;
-                    for (int index = 0; index < Svals.Length; index++)
+                    for (int index = 0; index < Svals.Length && index < Tvals.Length; index++)
                     {
-                        int folderPart = int.Parse(Tvals[index]);
+                        // A part that is not a number counts as 0.
+                        int.TryParse(Tvals[index], out int folderPart);
                         int currentPart = int.Parse(Svals[index]);
                         if (folderPart != currentPart)
                         {

@@ -112,11 +112,7 @@ namespace SharedLib
 
             if (upTime.ContainsKey(localFile.Name))
             {
-                isNew = localFile.LastWriteTimeUtc > upTime[localFile.Name];
-            }
-            else
-            {
-                isNew = true;
+                isNew = isNew && localFile.LastWriteTimeUtc > upTime[localFile.Name];
             }
 
             return isNew;
@@ -552,6 +548,8 @@ namespace SharedLib
             }
             catch (UnauthorizedAccessException)
             {
+                // downloadUpdate waits for every file: it must hear of one that can't be written.
+                throw;
             }
             catch (Exception e)
             {
@@ -560,6 +558,7 @@ namespace SharedLib
                 {
                     _log.WriteEntry(exception, EventLogEntryType.Error);
                 }
+                throw;
             }
         }
 
@@ -581,8 +580,13 @@ namespace SharedLib
                 }
                 addFileToDownloadList(s3File);
             }
-            catch (UnauthorizedAccessException)
+            catch (UnauthorizedAccessException e)
             {
+                string exception = statusWriter.addError(e, "");
+                if (_log != null)
+                {
+                    _log.WriteEntry(exception, EventLogEntryType.Error);
+                }
             }
             catch (Exception e)
             {
@@ -730,10 +734,14 @@ namespace SharedLib
                     {
                         if (subLetters[i] == driveLetter)
                         {
-                            object pathvalue = Registry.CurrentUser.OpenSubKey("Network").OpenSubKey(subLetters[i]).GetValue("RemotePath", path);
-                            path = pathvalue.ToString() + pathParts[1];
+                            using (RegistryKey letterKey = userShareKey.OpenSubKey(subLetters[i]))
+                            {
+                                object pathvalue = letterKey.GetValue("RemotePath", path);
+                                path = pathvalue.ToString() + pathParts[1];
+                            }
                         }
                     }
+                    userShareKey.Close();
                 }
             }
             return path;
@@ -853,7 +861,8 @@ namespace SharedLib
             FileStream stream = null;
 
             bool fileNotAvailable = true;
-            while (fileNotAvailable)
+            DateTime giveUp = DateTime.UtcNow.AddSeconds(10);
+            while (fileNotAvailable && DateTime.UtcNow < giveUp)
             {
                 try
                 {
@@ -876,6 +885,9 @@ namespace SharedLib
                 }
                 catch (IOException)
                 {
+                    // Still held by the upload (a few milliseconds), by another program, or gone: look again
+                    // in a millisecond, for 10 seconds at most.
+                    System.Threading.Thread.Sleep(1);
                 }
                 finally
                 {
@@ -909,9 +921,10 @@ namespace SharedLib
                 string[] pathNames = s3File.Key.Split('/');
                 string refVersion = pathNames[pathNames.Length - 2];
                 string[] refVersionParts = refVersion.Split('.');
-                for (int i = 0; i < versionParts.Length; i++)
+                for (int i = 0; i < versionParts.Length && i < refVersionParts.Length; i++)
                 {
-                    int refPart = Int32.Parse(refVersionParts[i]);
+                    // A part that is not a number counts as 0.
+                    Int32.TryParse(refVersionParts[i], out int refPart);
                     int currentPart = Int32.Parse(versionParts[i]);
                     if (refPart != currentPart)
                     {

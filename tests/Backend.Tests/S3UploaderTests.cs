@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using SharedLib;
 using Xunit;
 using static Backend.Tests.Standins;
@@ -131,15 +134,52 @@ namespace Backend.Tests
         [Fact]
         public void DownloadUpdateSkipsVersionFoldersThatAreNotNewer()
         {
-            string older = NewName("Old") + ".dll", same = NewName("Same") + ".dll";
+            string older = NewName("Old") + ".dll", same = NewName("Same") + ".dll", shorter = NewName("Short") + ".dll", named = NewName("Named") + ".dll";
             Put(UpdateBucket, "1.1.9.0/" + older, "older");
             Put(UpdateBucket, "1.2.0.0/" + same, "same");
+            Put(UpdateBucket, "1.2/" + shorter, "same, in fewer parts");
+            Put(UpdateBucket, "beta/" + named, "not a version");
             Configure(NewName("S3O"));
 
             new S3Uploader(null).downloadUpdate(null);
 
-            Assert.False(File.Exists(Path.Combine(ExeFolder, older + ".new")));
-            Assert.False(File.Exists(Path.Combine(ExeFolder, same + ".new")));
+            foreach (string name in new[] { older, same, shorter, named })
+            {
+                Assert.False(File.Exists(Path.Combine(ExeFolder, name + ".new")));
+            }
+        }
+
+        [Fact]
+        public void DownloadUpdateFailsWhenAFileCanNotBeWrittenBesideTheExe()
+        {
+            string a = NewName("Unwritable") + ".dll";
+            Put(UpdateBucket, "1.2.5.0/" + a, "new " + a);
+            Directory.CreateDirectory(Path.Combine(ExeFolder, a + ".new"));
+            Configure(NewName("S3W"));
+
+            Task update = Task.Run(() => new S3Uploader(null).downloadUpdate(null));
+
+            Assert.True(update.ContinueWith(t => { }).Wait(30000), "downloadUpdate did not return");
+            Assert.True(update.IsFaulted);
+            Directory.Delete(Path.Combine(ExeFolder, a + ".new"));
+        }
+
+        [Fact]
+        public void AnUploadedFileHeldOpenElsewhereIsWaitedForWithoutSpinning()
+        {
+            S3Uploader uploader = NewCycle(NewName("S3H"), out string folder);
+            WriteFile(folder, "a-LP.r01", "roster a");
+            using (File.Open(Path.Combine(folder, "a-LP.r01"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                uploader.SendDirectoryFiles(null);
+                Thread.Sleep(500);
+                TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                TimeSpan used = Process.GetCurrentProcess().TotalProcessorTime - before;
+                Assert.True(used < TimeSpan.FromMilliseconds(500), "the upload's handler used " + used + " of CPU in a second");
+            }
+            // The handler now takes the file, then status.xml, which the next test writes.
+            Thread.Sleep(500);
         }
     }
 }
