@@ -294,8 +294,7 @@ namespace SharedLib
                     ListFolderResult list = null;
                     if (cursor == null)
                     {
-                        Task<ListFolderResult> c = Task.Run(() => client.Files.ListFolderAsync(path: "/" + centerID + "/current"));
-                        list = c.Result;
+                        list = Task.Run(() => client.Files.ListFolderAsync(path: "/" + centerID + "/current")).Result;
                     }
                     else
                     {
@@ -322,7 +321,7 @@ namespace SharedLib
                         {
                             if (dropboxFile.IsFile)
                             {
-                                statusWriter.addDownloadFile(((FileMetadata)dropboxFile.AsFile).PathDisplay);
+                                statusWriter.addDownloadFile(dropboxFile.AsFile.PathDisplay);
                                 DownloadFile(dropboxFile.AsFile, path);
                             }
                         }
@@ -354,8 +353,7 @@ namespace SharedLib
                 }
                 this.status = Enums.UploaderStatuses.Idle;
             }
-            bool ret = true;
-            return ret;
+            return true;
         }
         private bool isValidFileName(string filename)
         {
@@ -372,9 +370,9 @@ namespace SharedLib
                 var regexOptions = RegexOptions.IgnoreCase;
                 foreach (Metadata file in dropboxFiles)
                 {
-                    if (file.IsFile && new Regex(this.validEnd, regexOptions).Matches(((FileMetadata)file.AsFile).PathDisplay.ToLower()).Count > 0 && isValidFileName(((FileMetadata)file.AsFile).Name))
+                    if (file.IsFile && new Regex(this.validEnd, regexOptions).Matches(file.AsFile.PathDisplay.ToLower()).Count > 0 && isValidFileName(file.AsFile.Name))
                     {
-                        statusWriter.addSourceFile(((FileMetadata)file.AsFile).PathDisplay);
+                        statusWriter.addSourceFile(file.AsFile.PathDisplay);
                         Metadata file2 = checkIfNeedDownload(currentFilesInDir, file);
                         if (file2 != null)
                         {
@@ -440,7 +438,7 @@ namespace SharedLib
                 {
                     string dropboxName = dropboxFile.Name;
                     //Timestamp at dropbox is local
-                    DateTime dropboxLastWriteTimeUtc = ((FileMetadata)dropboxFile.AsFile).ServerModified.ToUniversalTime();
+                    DateTime dropboxLastWriteTimeUtc = dropboxFile.AsFile.ServerModified.ToUniversalTime();
                     if (file.Name == dropboxName)
                     {
                         found = true;

@@ -702,7 +702,7 @@ namespace SharedLib
             CredentialCache credCache = new CredentialCache();
             CredentialSet credSet = new CredentialSet();
             credSet.Load();
-            foreach (Credential cred in (List<Credential>)credSet)
+            foreach (Credential cred in credSet)
             {
 
                 if (cred.Type == CredentialType.DomainPassword)
