@@ -154,10 +154,10 @@ namespace SharedLib
             {
                 if (uploadStatus)
                 {
-                    string configPath = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                    string configText = configPath + "\\status.xml";
+                    string exeFolder = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                    string statusPath = exeFolder + "\\status.xml";
                     string path = getUploadPath();
-                    UploadFileToDropbox(configText, path, "status.xml", true, false, DateTime.UtcNow);
+                    UploadFileToDropbox(statusPath, path, "status.xml", true, false, DateTime.UtcNow);
                 }
                 this.status = Enums.UploaderStatuses.Idle;
                 if (_log != null)
@@ -373,10 +373,10 @@ namespace SharedLib
                     if (file.IsFile && new Regex(this.validEnd, regexOptions).Matches(file.AsFile.PathDisplay.ToLower()).Count > 0 && isValidFileName(file.AsFile.Name))
                     {
                         statusWriter.addSourceFile(file.AsFile.PathDisplay);
-                        Metadata file2 = checkIfNeedDownload(currentFilesInDir, file);
-                        if (file2 != null)
+                        Metadata fileNeedToDownload = checkIfNeedDownload(currentFilesInDir, file);
+                        if (fileNeedToDownload != null)
                         {
-                            filteredFiles.Add(file2);
+                            filteredFiles.Add(fileNeedToDownload);
                         }
 
                     }
@@ -403,10 +403,10 @@ namespace SharedLib
                 {
                     foreach (FileInfo file in localFiles)
                     {
-                        FileInfo file2 = checkIfNeedUpload(currentFilesInDropbox, file);
-                        if (file2 != null)
+                        FileInfo fileNeedToUpload = checkIfNeedUpload(currentFilesInDropbox, file);
+                        if (fileNeedToUpload != null)
                         {
-                            filteredFiles.Add(file2);
+                            filteredFiles.Add(fileNeedToUpload);
                         }
                     }
                 }
@@ -780,20 +780,20 @@ namespace SharedLib
         private IList<Metadata> getFilesUpdatesFor(string version, IList<Metadata> dropboxFiles)
         {
             IList<Metadata> ret = new List<Metadata>();
-            string[] Svals = version.Split(new char[] { '.' });
+            string[] versionParts = version.Split(new char[] { '.' });
             bool isNewer = false;
             foreach (Metadata dropboxFile in dropboxFiles)
             {
                 if (dropboxFile.IsFolder)
                 {
                     IList<Metadata> files = Task.Run(() => client.Files.ListFolderAsync(path: dropboxFile.AsFolder.PathLower)).Result.Entries;
-                    string[] Tvals = dropboxFile.AsFolder.Name.Split(new char[] { '.' });
+                    string[] folderParts = dropboxFile.AsFolder.Name.Split(new char[] { '.' });
                     isNewer = false;
-                    for (int index = 0; index < Svals.Length && index < Tvals.Length; index++)
+                    for (int index = 0; index < versionParts.Length && index < folderParts.Length; index++)
                     {
                         // A part that is not a number counts as 0.
-                        int.TryParse(Tvals[index], out int folderPart);
-                        int currentPart = int.Parse(Svals[index]);
+                        int.TryParse(folderParts[index], out int folderPart);
+                        int currentPart = int.Parse(versionParts[index]);
                         if (folderPart != currentPart)
                         {
                             isNewer = folderPart > currentPart;
