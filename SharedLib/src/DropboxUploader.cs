@@ -560,14 +560,6 @@ namespace SharedLib
                     _log.WriteEntry(message, EventLogEntryType.Error);
                 }
             }
-            catch (UnauthorizedAccessException e)
-            {
-                string message = statusWriter.addError(e);
-                if (_log != null)
-                {
-                    _log.WriteEntry(message, EventLogEntryType.Error);
-                }
-            }
             catch (Exception e)
             {
                 string message = statusWriter.addError(e);

@@ -580,14 +580,6 @@ namespace SharedLib
                 }
                 addFileToDownloadList(s3File);
             }
-            catch (UnauthorizedAccessException e)
-            {
-                string exception = statusWriter.addError(e, "");
-                if (_log != null)
-                {
-                    _log.WriteEntry(exception, EventLogEntryType.Error);
-                }
-            }
             catch (Exception e)
             {
                 string exception = statusWriter.addError(e, "");
